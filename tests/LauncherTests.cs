@@ -29,7 +29,12 @@ public class LauncherTests : IDisposable
         web = serving.Result.Substring("serving ".Length);
     }
 
-    public void Dispose() { if (!host.HasExited) host.Kill(); host.WaitForExit(); host.Dispose(); }
+    public void Dispose()
+    {
+        if (!host.HasExited) host.Kill();
+        host.WaitForExit(); host.Dispose();
+        foreach (string folder in new[] { root, offered, web }) if (folder != null) Directory.Delete(folder, true);
+    }
 
     private Process Start(string program, string arguments, string fail)
     {
@@ -44,7 +49,7 @@ public class LauncherTests : IDisposable
     {
         using (Process launcher = Start("mono", "ZalraTix.exe --open drawing.tcad", fail))
         {
-            if (!launcher.WaitForExit(180000)) { launcher.Kill(); Assert.True(false, "the launcher did not finish in time"); }
+            if (!launcher.WaitForExit(180000)) { launcher.Kill(); Assert.Fail("the launcher did not finish in time"); }
             Assert.Equal(0, launcher.ExitCode);
         }
         return File.ReadAllLines(Path.Combine(root, ".updates", "launcher.log")).Select(line => line.Substring(line.IndexOf(' ') + 1)).ToArray();

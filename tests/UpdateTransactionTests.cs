@@ -5,7 +5,7 @@ using System.Web.Script.Serialization;
 using TalroNex.Update;
 using Xunit;
 
-public class UpdateTransactionTests
+public class UpdateTransactionTests : IDisposable
 {
     private readonly string root = Folder(), staging = Folder();
     private readonly string before;
@@ -15,6 +15,8 @@ public class UpdateTransactionTests
         File.WriteAllText(Path.Combine(root, "installed-release.json"), new JavaScriptSerializer().Serialize(Release(root, "1.0.0", "app.exe", "lib/a.dll", "old.dat")));
         before = Snapshot(root);
     }
+
+    public void Dispose() { foreach (string folder in new[] { root, staging }) if (Directory.Exists(folder)) Directory.Delete(folder, true); }
 
     internal static string Folder() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalratix-" + Guid.NewGuid().ToString("N"))).FullName; }
 
