@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using TalroNex.Update;
 using Xunit;
 
 /// <summary>
@@ -57,13 +56,11 @@ public class LauncherTests : IDisposable
 
     private string[] Launched() { return File.ReadAllLines(Path.Combine(root, "launched.txt")); }
 
-    private string Installed() { return UpdateTransaction.ReadManifest(Path.Combine(root, "installed-release.json")).version; }
-
     [Fact]
     public void TheNewerReleaseIsAppliedStartedWithTheFileAndConfirmed()
     {
         Assert.Equal(new[] { "APPLIED 1.1.0", "CONFIRMED 1.1.0" }, Launch());
-        Assert.Equal("1.1.0", Installed());
+        Assert.Equal("1.1.0", UpdateTransactionTests.Installed(root));
         Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(root, "whatsnew.txt")));
         Assert.Equal(new[] { "--open " + Path.Combine(root, "drawing.tcad") + " --new-tab" }, Launched());
     }

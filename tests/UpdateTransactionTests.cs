@@ -35,18 +35,18 @@ public class UpdateTransactionTests : IDisposable
         return new ReleaseManifest { schema = 1, product = "tcad-viewer", version = version, entryPoint = paths[0], files = files };
     }
 
-    private string Installed() { return UpdateTransaction.ReadManifest(Path.Combine(root, "installed-release.json")).version; }
+    internal static string Installed(string root) { return UpdateTransaction.ReadManifest(Path.Combine(root, "installed-release.json")).version; }
 
     [Fact]
     public void RecoverPutsThePreviousReleaseBackAndConfirmKeepsTheNewOne()
     {
         UpdateTransaction tx = new UpdateTransaction(root, p => { }, null);
         tx.Apply(staging, Release(staging, "1.1.0", "app.exe", "lib/a.dll", "new.dat"));
-        Assert.Equal("1.1.0", Installed());
+        Assert.Equal("1.1.0", Installed(root));
         Assert.True(File.Exists(Path.Combine(root, "new.dat")) && !File.Exists(Path.Combine(root, "old.dat")) && !Directory.Exists(staging));
         tx.Recover();
         Assert.Equal(before, Snapshot(root));
-        Assert.Equal("1.0.0", Installed());
+        Assert.Equal("1.0.0", Installed(root));
 
         string next = Folder();
         tx.Apply(next, Release(next, "1.1.0", "app.exe", "new.dat"));
@@ -54,7 +54,7 @@ public class UpdateTransactionTests : IDisposable
         string confirmed = Snapshot(root);
         tx.Recover();
         Assert.Equal(confirmed, Snapshot(root));
-        Assert.Equal("1.1.0", Installed());
+        Assert.Equal("1.1.0", Installed(root));
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(root, ".updates")));
     }
 
@@ -67,7 +67,7 @@ public class UpdateTransactionTests : IDisposable
         Assert.Throws<IOException>(() => new UpdateTransaction(root, null, phase => { if (phase == "restore") throw new IOException("power lost"); }).Recover());
         new UpdateTransaction(root, null, null).Recover();
         Assert.Equal(before, Snapshot(root));
-        Assert.Equal("1.0.0", Installed());
+        Assert.Equal("1.0.0", Installed(root));
     }
 
     [Theory]
