@@ -29,13 +29,14 @@ internal static class StartupReceiptWait
  public static bool Wait(Func<bool> exited,Func<string> read,Func<long> elapsed,Action<int> pause,Action delayed,string expected,int timeoutMs)
  {
   bool delayedShown=false;
-  while(elapsed()<timeoutMs&&!exited())
+  while(elapsed()<timeoutMs)
   {
-   string observed=null;
+   bool ended=exited();string observed=null;
    try{observed=read();}
    catch(IOException){}
    catch(UnauthorizedAccessException){}
    if(observed!=null&&observed.Trim()==expected)return true;
+   if(ended)return false;
    if(!delayedShown&&elapsed()>=20000){delayedShown=true;delayed();}
    pause(100);
   }
