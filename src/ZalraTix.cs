@@ -111,7 +111,7 @@ internal class ZalraTix
   byte[] package=Fetch(packageUri,offer.bytes,token);if(package.LongLength!=offer.bytes||Sha(package)!=offer.sha256)throw new InvalidDataException("DOWNLOAD_HASH_MISMATCH");
   // A fresh GUID-named folder per attempt means CreateNew below never meets leftovers from an
   // earlier run.
-  string staging=Path.Combine(Path.GetTempPath(),"TalroNexUpdate-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(staging);
+  string staging=Path.Combine(Path.GetTempPath(),"TalroNexUpdate-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(staging);try{
   // Manifest paths match entries exactly, while seen ignores case so two entries differing only in
   // case cannot land on the same Windows file.
   Dictionary<string,ReleaseFile> expected=offer.manifest.files.ToDictionary(x=>x.path,StringComparer.Ordinal);HashSet<string> seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -133,7 +133,7 @@ internal class ZalraTix
     {byte[] c=new byte[65536];long total=0;int n;while((n=input.Read(c,0,c.Length))>0){token.ThrowIfCancellationRequested();total+=n;if(total>expectedFile.bytes)throw new InvalidDataException("ZIP_LENGTH");fs.Write(c,0,n);}if(total!=expectedFile.bytes)throw new InvalidDataException("ZIP_LENGTH");}
     if(UpdateTransaction.Digest(destination)!=expectedFile.sha256)throw new InvalidDataException("ZIP_HASH_MISMATCH");
    }
-  }
+  }}catch{Directory.Delete(staging,true);throw;}
   return staging;
  }
  private static void Log(string text){Directory.CreateDirectory(Path.Combine(root,".updates"));File.AppendAllText(Path.Combine(root,".updates","launcher.log"),DateTime.UtcNow.ToString("o")+" "+text+Environment.NewLine);}
@@ -194,8 +194,8 @@ internal class ZalraTix
    // ends up in the skip path.
    if(new Version(offer.manifest.version)>new Version(installed.version))
    {
-    string staging=Stage(offer,window.Stop.Token);window.Stop.Token.ThrowIfCancellationRequested();window.Report("프로그램 파일을 안전하게 교체하고 있습니다…",true);
-    tx.Apply(staging,offer.manifest);installed=offer.manifest;changed=true;Log("APPLIED "+installed.version);
+    string staging=Stage(offer,window.Stop.Token);try{window.Stop.Token.ThrowIfCancellationRequested();window.Report("프로그램 파일을 안전하게 교체하고 있습니다…",true);
+    tx.Apply(staging,offer.manifest);}catch{Directory.Delete(staging,true);throw;}installed=offer.manifest;changed=true;Log("APPLIED "+installed.version);
    }
   }
   catch(Exception ex)
