@@ -125,7 +125,7 @@ internal class ZalraTix
     token.ThrowIfCancellationRequested();ReleaseFile expectedFile;
     // The upper 16 bits of ExternalAttributes carry Unix mode bits; type 0xA000 marks a symbolic
     // link, which is refused.
-    if(!expected.TryGetValue(entry.FullName,out expectedFile)||!seen.Add(entry.FullName)||entry.Length!=expectedFile.bytes||(((entry.ExternalAttributes>>16)&0xF000)==0xA000))throw new InvalidDataException("ZIP_ENTRY_INVALID");
+    if(!expected.TryGetValue(entry.FullName,out expectedFile)||!seen.Add(entry.FullName)||entry.Length!=expectedFile.bytes||((entry.ExternalAttributes>>16)&0xF000)==0xA000)throw new InvalidDataException("ZIP_ENTRY_INVALID");
     // Only manifest paths, already accepted by Validate, are used for destinations, never the raw
     // entry name.
     string destination=Path.Combine(staging,expectedFile.path.Replace('/',Path.DirectorySeparatorChar));Directory.CreateDirectory(Path.GetDirectoryName(destination));
@@ -172,7 +172,7 @@ internal class ZalraTix
  {
   string path=Path.Combine(root,current.entryPoint.Replace('/',Path.DirectorySeparatorChar));ProcessStartInfo info=new ProcessStartInfo{FileName=path,WorkingDirectory=Path.GetDirectoryName(path),UseShellExecute=false};
   if(current.product=="tcad-viewer")info.Arguments=ViewerArguments(arguments);
-  else if(arguments.Length==2&&arguments[0]=="--open"&&arguments[1].Contains('"')==false)info.Arguments="--open "+QuoteArgument(Path.GetFullPath(arguments[1]));
+  else if(arguments.Length==2&&arguments[0]=="--open"&&!arguments[1].Contains('"'))info.Arguments="--open "+QuoteArgument(Path.GetFullPath(arguments[1]));
   // The nonce reaches the child only after an update was applied; otherwise any inherited value is
   // removed so an old nonce cannot confirm a launch.
   if(nonce!=null)info.EnvironmentVariables["TALRONEX_UPDATE_NONCE"]=nonce;else info.EnvironmentVariables.Remove("TALRONEX_UPDATE_NONCE");
