@@ -130,7 +130,7 @@ internal class ZalraTix
     // entry name.
     string destination=Path.Combine(staging,expectedFile.path.Replace('/',Path.DirectorySeparatorChar));Directory.CreateDirectory(Path.GetDirectoryName(destination));
     using(Stream input=entry.Open())using(FileStream fs=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None))
-    {byte[] c=new byte[65536];long total=0;int n;while((n=input.Read(c,0,c.Length))>0){token.ThrowIfCancellationRequested();total+=n;if(total>expectedFile.bytes)throw new InvalidDataException("ZIP_LENGTH");fs.Write(c,0,n);}if(total!=expectedFile.bytes)throw new InvalidDataException("ZIP_LENGTH");}
+    {byte[] chunk=new byte[65536];long total=0;int n;while((n=input.Read(chunk,0,chunk.Length))>0){token.ThrowIfCancellationRequested();total+=n;if(total>expectedFile.bytes)throw new InvalidDataException("ZIP_LENGTH");fs.Write(chunk,0,n);}if(total!=expectedFile.bytes)throw new InvalidDataException("ZIP_LENGTH");}
     if(UpdateTransaction.Digest(destination)!=expectedFile.sha256)throw new InvalidDataException("ZIP_HASH_MISMATCH");
    }
   }}catch{Directory.Delete(staging,true);throw;}
